@@ -86,8 +86,8 @@ internal static class UiKit
         if (root == null || full == null) return "";
         string r = root.TrimEnd('\\'), f = full.TrimEnd('\\');
         if (f.Equals(r, StringComparison.OrdinalIgnoreCase)) return "";
-        // Adding "\\" before the match stops "C:\Sync2" from counting as inside "C:\Sync".
-        if (f.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase)) return f.Substring(r.Length + 1);
+        // Adding the separator before the match stops "C:\Sync2" from counting as inside "C:\Sync".
+        if (f.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return f.Substring(r.Length + 1);
         return "";
     }
 }

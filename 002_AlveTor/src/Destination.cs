@@ -230,7 +230,7 @@ namespace AlveTor
             if (f.Equals(r, StringComparison.OrdinalIgnoreCase)) return "";
             // The trailing separator in the prefix check stops "C:\Root2\x" from counting as
             // inside "C:\Root". For root "C:\Root\" and "C:\Root\a\b" this gives "a\b".
-            if (f.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase)) return f.Substring(r.Length + 1);
+            if (f.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return f.Substring(r.Length + 1);
             // Outside the root gives "", the same as the root itself, so Remember treats both as
             // "not worth recording".
             return "";

@@ -22,7 +22,7 @@ namespace AlveTor
         public static readonly Color TreeLine = Color.FromArgb(209, 213, 219);
         public static readonly Color Warn = Color.FromArgb(154, 103, 0);
 
-        public static Font F(float size, FontStyle style)
+        public static Font F(float size, FontStyle style = FontStyle.Regular)
         {
             return new Font("Segoe UI", size, style, GraphicsUnit.Point);
         }
@@ -132,9 +132,9 @@ namespace AlveTor
             if (root == null || full == null) return "";
             string r = root.TrimEnd('\\'), f = full.TrimEnd('\\');
             if (f.Equals(r, StringComparison.OrdinalIgnoreCase)) return "";
-            // The backslash in the test keeps "C:\Sync2\a" from counting as under "C:\Sync"; for
+            // The separator in the test keeps "C:\Sync2\a" from counting as under "C:\Sync"; for
             // root "C:\Sync" and "C:\Sync\a\b" the answer is "a\b".
-            if (f.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase)) return f.Substring(r.Length + 1);
+            if (f.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return f.Substring(r.Length + 1);
             // A path outside the root is shown as the top level too.
             return "";
         }
