@@ -87,10 +87,13 @@ namespace AlveTor
             if (string.IsNullOrEmpty(local) || string.IsNullOrEmpty(remote)) return "bad-request|The request named no local folder or no place in ALVETOR.";
             string cfg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ALVETOR", "alvetor.cfg");
             var lines = File.Exists(cfg) ? File.ReadAllLines(cfg).ToList() : new List<string>();
+            // The [Accounts] section runs to the next section or the end; without one there is no account.
             int section = lines.FindIndex(l => l.Trim() == "[Accounts]");
+            int end = section < 0 ? -1 : lines.FindIndex(section + 1, l => l.StartsWith("[", StringComparison.Ordinal));
+            if (end < 0) end = lines.Count;
+            var body = section < 0 ? new List<string>() : lines.GetRange(section + 1, end - section - 1);
             var keys = new Regex(@"^(\d+)\\");
-            var accounts = lines.Skip(section + 1).TakeWhile(l => !l.StartsWith("[", StringComparison.Ordinal))
-                .Select(l => keys.Match(l)).Where(m => section >= 0 && m.Success).Select(m => m.Groups[1].Value).Distinct().ToList();
+            var accounts = body.Select(l => keys.Match(l)).Where(m => m.Success).Select(m => m.Groups[1].Value).Distinct().ToList();
             if (account == null && accounts.Count > 1) return "choose-account|More than one account is set up; name one.";
             if (account == null) account = accounts.FirstOrDefault();
             if (account == null || !accounts.Contains(account)) return "no-account|There is no such account on this PC.";
@@ -98,10 +101,9 @@ namespace AlveTor
             if (Common.SyncFolders().Any(r => Common.IsInside(r.Path, local))) return "contains-sync-folder|A sync folder lies inside this folder.";
 
             var aliases = new Regex("^" + account + @"\\Folders\\(\d+)\\");
-            int alias = 1 + lines.Select(l => aliases.Match(l)).Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)).DefaultIfEmpty(0).Max();
-            int end = lines.FindIndex(section + 1, l => l.StartsWith("[", StringComparison.Ordinal));
+            int alias = 1 + body.Select(l => aliases.Match(l)).Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)).DefaultIfEmpty(0).Max();
             string prefix = account + "\\Folders\\" + alias + "\\";
-            lines.InsertRange(end < 0 ? lines.Count : end, new[] {
+            lines.InsertRange(end, new[] {
                 prefix + "localPath=" + local.Replace('\\', '/').TrimEnd('/') + "/",
                 prefix + "targetPath=" + remote });
             File.WriteAllLines(cfg, lines);
