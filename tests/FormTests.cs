@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,7 +8,7 @@ using Xunit;
 
 namespace AlveTor.Tests
 {
-    // Jobs 3 and 5 through their dialogs, which need a display (the tests run under xvfb-run).
+    // Jobs 2, 3 and 5 through their dialogs, which need a display (the tests run under xvfb-run).
     public class FormTests : Sandbox
     {
         static T Find<T>(Control parent) where T : Control
@@ -47,6 +48,65 @@ namespace AlveTor.Tests
                 Assert.True(Directory.Exists(Path.Combine(Root, "folder 2", "Plans")));
                 Assert.Equal(Path.Combine(Root, "folder 2", "Plans"), made.Tag);
             }
+        }
+
+        [Fact]
+        public void PickerKeepsPathsRightAfterRenamesAndNewFolders()
+        {
+            Dir("ALVETOR", "Work", "Old"); Dir("ALVETOR", "Plan", "Inner");
+            using (var picker = new PickerForm(Root))
+            {
+                TreeView tree = Find<TreeView>(picker);
+                TreeNode top = tree.Nodes[0], plan = top.Nodes[0], work = top.Nodes[1];
+                top.BeginEdit();
+                var renameRoot = new NodeLabelEditEventArgs(top, "Elsewhere");
+                Raise(picker, "AfterLabelEdit", tree, renameRoot);
+                Assert.True(renameRoot.CancelEdit);
+                Assert.True(Directory.Exists(Root));
+
+                work.Expand();
+                Raise(picker, "AfterLabelEdit", tree, new NodeLabelEditEventArgs(work, "Job"));
+                Assert.Equal(Path.Combine(Root, "Job", "Old"), work.Nodes[0].Tag);
+
+                tree.SelectedNode = plan;
+                Raise(picker, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Shift | Keys.N));
+                Assert.Equal(new[] { "Inner", "New folder" }, plan.Nodes.Cast<TreeNode>().Select(n => n.Text));
+            }
+        }
+
+        [Fact]
+        public void ASendArrivingWhileALaterBatchRunsIsCopiedToo()
+        {
+            SignedInCfg();
+            string team = Dir("ALVETOR", "Team"), queue = Dir("data", "ALVETOR", "sendq");
+            var batches = new Queue<string[]>(new[] { "a", "b", "c" }.Select(b => new[] { b + "1.txt", b + "2.txt" }.Select(n =>
+            {
+                string path = Path.Combine(Dir("src"), n);
+                File.WriteAllText(path, n);
+                return path;
+            }).ToArray()));
+            Action send = () => File.WriteAllLines(Path.Combine(queue, Guid.NewGuid().ToString("N") + ".q"), batches.Dequeue());
+            send();
+            // Each batch goes to Team with sharing ticked; a new send arrives while "Share the folder?" is asked.
+            var handled = new HashSet<Form>();
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += delegate
+                {
+                    Form top = Application.OpenForms.Cast<Form>().LastOrDefault();
+                    if (top == null || !handled.Add(top)) return;
+                    TreeView tree = Find<TreeView>(top);
+                    if (tree != null) tree.SelectedNode = tree.Nodes[0].Nodes[0];
+                    CheckBox share = Find<CheckBox>(top);
+                    if (share != null) { share.Checked = true; Raise(top, "Accept"); return; }
+                    if (batches.Count > 0) send();
+                    top.DialogResult = DialogResult.Cancel;
+                };
+                timer.Start();
+                typeof(Send).GetMethod("Leader", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[3]);
+            }
+            Assert.Equal(6, Directory.GetFiles(team).Length);
+            Assert.Empty(Directory.GetFiles(queue));
         }
 
         [Fact]

@@ -28,7 +28,7 @@ internal static class UiKit
             string ico = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "ALVETOR.ico");
             // The icon is loaded at the size asked for; if it is missing or can't be read, null is
             // returned and callers go without it.
-            if (File.Exists(ico)) return new Icon(ico, px, px).ToBitmap();
+            if (File.Exists(ico)) using (var icon = new Icon(ico, px, px)) return icon.ToBitmap();
         }
         catch { }
         return null;

@@ -361,20 +361,20 @@ namespace AlveTor
             if (e.Index < 0 || e.Index >= _box.Items.Count) return;
             Dest d = (Dest)_box.Items[e.Index];
             bool sel = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
-            e.Graphics.FillRectangle(new SolidBrush(sel ? Ui.BrandSoft : Color.White), e.Bounds);
-            if (sel) e.Graphics.FillRectangle(new SolidBrush(Ui.Brand), new Rectangle(e.Bounds.Left, e.Bounds.Top, 3, e.Bounds.Height));
+            using (var back = new SolidBrush(sel ? Ui.BrandSoft : Color.White)) e.Graphics.FillRectangle(back, e.Bounds);
+            if (sel) using (var bar = new SolidBrush(Ui.Brand)) e.Graphics.FillRectangle(bar, new Rectangle(e.Bounds.Left, e.Bounds.Top, 3, e.Bounds.Height));
 
             int x = e.Bounds.Left + 16;
-            TextRenderer.DrawText(e.Graphics, d.Name, Ui.F(9.75f, FontStyle.Bold),
+            using (var bold = Ui.F(9.75f, FontStyle.Bold)) TextRenderer.DrawText(e.Graphics, d.Name, bold,
                 new Rectangle(x, e.Bounds.Top + 9, e.Bounds.Width - 60, 20), Ui.Ink,
                 TextFormatFlags.EndEllipsis);
-            TextRenderer.DrawText(e.Graphics, d.Where(), Ui.F(8.5f),
+            using (var small = Ui.F(8.5f)) TextRenderer.DrawText(e.Graphics, d.Where(), small,
                 new Rectangle(x, e.Bounds.Top + 29, e.Bounds.Width - 60, 20), Ui.InkSoft,
                 TextFormatFlags.PathEllipsis);
             // The remove mark is drawn only on the selected row, and RowClick selects before
             // testing, so the first click on a row never removes it.
             if (sel && !d.IsRoot)
-                TextRenderer.DrawText(e.Graphics, "×", Ui.F(12), CloseBox(e.Bounds), Ui.InkSoft,
+                using (var mark = Ui.F(12)) TextRenderer.DrawText(e.Graphics, "×", mark, CloseBox(e.Bounds), Ui.InkSoft,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             using (var line = new Pen(Ui.Line)) e.Graphics.DrawLine(line, e.Bounds.Left + 12, e.Bounds.Bottom - 1, e.Bounds.Right - 12, e.Bounds.Bottom - 1);
             e.DrawFocusRectangle();

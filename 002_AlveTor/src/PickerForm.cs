@@ -230,6 +230,7 @@ namespace AlveTor
             string folder = (string)parent.Tag;
             try
             {
+                parent.Expand();   // lists a never-opened folder first, so the new node joins its subfolders
                 string name = "New folder";
                 // Probes from "(2)" up until a name is free, the way Explorer numbers them.
                 for (int i = 2; Directory.Exists(Path.Combine(folder, name)); i++) name = "New folder (" + i + ")";
@@ -251,7 +252,8 @@ namespace AlveTor
             // A null Label means editing was cancelled.
             if (e.Label == null) return;    // esc left the name it had
             string folder = e.Node.Tag as string;
-            if (folder == null) { e.CancelEdit = true; return; }
+            // The top node is the ALVETOR folder itself, which is never renamed from here.
+            if (folder == null || e.Node.Parent == null) { e.CancelEdit = true; return; }
             string clean = e.Label.Trim();
             // An empty name, one a file name can't hold, one ending in a dot or one already taken is refused,
             // and the folder keeps the name it had.
@@ -267,6 +269,11 @@ namespace AlveTor
                 string full = Path.Combine(parent, clean);
                 Directory.Move(folder, full);
                 e.Node.Tag = full;
+                // Children already listed under the old name take the new one, so picking one
+                // still gives a folder that exists.
+                Action<TreeNode> retag = null;
+                retag = n => { foreach (TreeNode c in n.Nodes) if (c.Tag is string) { c.Tag = full + ((string)c.Tag).Substring(folder.Length); retag(c); } };
+                retag(e.Node);
                 // Run by hand because renaming does not raise AfterSelect, and the preview shows
                 // the path.
                 AfterSelect(_tree, new TreeViewEventArgs(e.Node));   // refresh the preview text

@@ -186,11 +186,11 @@ namespace AlveTor
             // as they arrive). Give them one short quiet period rather than leaving them
             // waiting on an instance that has already finished.
             int stillInside;
-            // This shorter second pass catches sends that came after the dialog's final drain. Its
-            // result replaces code and the balloon text, so the notification describes the last
-            // batch copied.
+            // These shorter passes catch sends that came after a dialog's final drain, and run
+            // until one finds nothing. Each result replaces code and the balloon text, so the
+            // notification describes the last batch copied.
             List<string> more = Collect(root, 300, out stillInside);
-            if (more.Count > 0)
+            while (more.Count > 0)
             {
                 string t = null, x = null, f = null;
                 code = RunBatch(root, destinations, more, stillInside, ref t, ref x, ref f);
@@ -200,6 +200,7 @@ namespace AlveTor
                     balloonText = x;
                     balloonFolder = f;
                 }
+                more = Collect(root, 300, out stillInside);
             }
 
             // Stale items only get their own notice when no other balloon is shown.
@@ -537,7 +538,7 @@ namespace AlveTor
                     // Delete before trusting the contents, so a file that cannot be
                     // removed is noticed rather than copied again by the next leader.
                     try { File.Delete(f); }
-                    catch (Exception) { Common.Log(LogFile, "queue file survived delete: " + Path.GetFileName(f)); }
+                    catch (Exception) { Common.Log(LogFile, "queue file survived delete: " + Path.GetFileName(f)); continue; }
                     paths.AddRange(lines);
                 }
                 catch (IOException) { }

@@ -36,7 +36,7 @@ namespace AlveTor
             {
                 string dir = Path.GetDirectoryName(Application.ExecutablePath);
                 string path = Path.Combine(dir, "ALVETOR.ico");
-                if (File.Exists(path)) return new Icon(path, px, px).ToBitmap();
+                if (File.Exists(path)) using (var icon = new Icon(path, px, px)) return icon.ToBitmap();
             }
             catch { }
             return null;

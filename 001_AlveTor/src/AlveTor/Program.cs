@@ -20,9 +20,9 @@ namespace AlveTor
 
             string folder = null;
             // Only the first non-blank argument is used; a trailing backslash is trimmed so
-            // "C:\Docs\" and "C:\Docs" are treated alike.
+            // "C:\Docs\" and "C:\Docs" are treated alike, and a drive root keeps it ("C:\").
             foreach (string a in args)
-                if (!string.IsNullOrWhiteSpace(a)) { folder = a.TrimEnd('\\'); break; }
+                if (!string.IsNullOrWhiteSpace(a)) { folder = a.TrimEnd('\\'); if (folder.EndsWith(":", StringComparison.Ordinal)) folder += "\\"; break; }
             // With no folder there is nothing to do, so it exits quietly with 0.
             if (folder == null) return 0;
 
