@@ -13,7 +13,7 @@ namespace AlveTor
         private readonly TreeView _tree;
         private readonly Label _preview, _warn;
         private readonly Button _ok, _newFolder;
-        private readonly string _verb;
+        private readonly string _previewLead;
         private readonly CheckBox _share;
         /// <summary>
         /// Folder path picked on OK; null after Cancel.
@@ -31,8 +31,7 @@ namespace AlveTor
         public PickerForm(string root, string verb, string title, string subtitle, string previewLead, bool withShareOption)
         {
             _root = root;
-            // The preview lead is kept here, not the verb; the verb only labels the OK button.
-            _verb = previewLead;
+            _previewLead = previewLead;
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = MinimizeBox = false;
             AutoScaleMode = AutoScaleMode.Dpi;   // the same proportions at 100%, 125%, 150% and 200%
@@ -218,7 +217,7 @@ namespace AlveTor
             _warn.Text = readOnly ? "You can't add files to this folder. It's shared with you as read-only." : "";
             string rel = Ui.Relative(_root, path);
             // Separators are widened only for display; "a\b" is shown as "ALVETOR \ a \ b".
-            _preview.Text = _verb + (rel.Length == 0 ? "ALVETOR (top level)" : "ALVETOR \\ " + rel.Replace("\\", " \\ "));
+            _preview.Text = _previewLead + (rel.Length == 0 ? "ALVETOR (top level)" : "ALVETOR \\ " + rel.Replace("\\", " \\ "));
         }
 
         // --- folders ---
