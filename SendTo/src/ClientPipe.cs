@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
@@ -129,7 +130,7 @@ namespace AlveTor
         /// Sends one V2 request and waits for the answer to it. Returns the arguments of the answer, or null with
         /// the reason (in "code|Detail" form where there is one).
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, object> V2(ClientPipe pipe, string command,
+        public static Dictionary<string, object> V2(ClientPipe pipe, string command,
             string jsonArguments, int seconds, out string code, out string error)
         {
             code = null; error = null;
@@ -137,16 +138,16 @@ namespace AlveTor
             pipe.Send("V2/" + command + ":{\"id\":\"mf\",\"arguments\":" + jsonArguments + "}");
             string answer = pipe.WaitFor("V2/" + command + "_RESULT:", seconds);
             if (answer == null) { error = "ALVETOR didn't answer. Make sure ALVETOR is running, then try again."; return null; }
-            System.Collections.Generic.Dictionary<string, object> whole = Json.Parse(answer) as System.Collections.Generic.Dictionary<string, object>;
-            System.Collections.Generic.Dictionary<string, object> arguments = Json.Obj(whole, "arguments");
+            Dictionary<string, object> whole = Json.Parse(answer) as Dictionary<string, object>;
+            Dictionary<string, object> arguments = Json.Obj(whole, "arguments");
             if (arguments == null) { error = "ALVETOR gave an answer this version doesn't understand."; return null; }
-            string rc = Json.Str(arguments, "error", null);
-            if (rc == null) return arguments;
-            int bar = rc.IndexOf('|');
+            string refusal = Json.Str(arguments, "error", null);
+            if (refusal == null) return arguments;
+            int bar = refusal.IndexOf('|');
             // A code with nothing before the bar, or no bar at all, fills code and error with the
             // whole text; "denied|No access" gives code "denied" and error "No access".
-            code = bar > 0 ? rc.Substring(0, bar) : rc;
-            error = bar > 0 ? rc.Substring(bar + 1) : rc;
+            code = bar > 0 ? refusal.Substring(0, bar) : refusal;
+            error = bar > 0 ? refusal.Substring(bar + 1) : refusal;
             Common.Log(LogFile, command + " refused: " + code + " (" + error + ")");
             return null;
         }

@@ -19,7 +19,7 @@ namespace AlveTor
     {
         static string QueueDir()
         {
-            string dir = System.IO.Path.Combine(Environment.GetFolderPath(
+            string dir = Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.LocalApplicationData), "ALVETOR", "sendq");
             Directory.CreateDirectory(dir);
             return dir;
@@ -403,7 +403,7 @@ namespace AlveTor
             {
                 // TrimEnd keeps GetFileName from returning an empty string for a path that ends in
                 // a backslash.
-                string left = Path.GetFileName(e.TrimEnd('\\'));
+                string name = Path.GetFileName(e.TrimEnd('\\'));
                 foreach (string s in sources)
                 {
                     string src = Path.GetFileName(s.TrimEnd('\\'));
@@ -418,7 +418,7 @@ namespace AlveTor
                         sBase = src;
                         sExt = "";
                     }
-                    if (string.Equals(left, src, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(name, src, StringComparison.OrdinalIgnoreCase))
                     {
                         found.Add(e);
                         break;
@@ -426,10 +426,10 @@ namespace AlveTor
                     // This accepts the exact name, "name (3).ext" or "name - Copy (2)". For
                     // "report.pdf", "report (2).pdf" leaves " (2)" between the base and the
                     // extension, and that matches.
-                    if (left.StartsWith(sBase, StringComparison.OrdinalIgnoreCase) &&
-                        left.EndsWith(sExt, StringComparison.OrdinalIgnoreCase) &&
+                    if (name.StartsWith(sBase, StringComparison.OrdinalIgnoreCase) &&
+                        name.EndsWith(sExt, StringComparison.OrdinalIgnoreCase) &&
                         System.Text.RegularExpressions.Regex.IsMatch(
-                            left.Substring(sBase.Length, left.Length - sBase.Length - sExt.Length),
+                            name.Substring(sBase.Length, name.Length - sBase.Length - sExt.Length),
                             @"^( \(\d+\)| - Copy( \(\d+\))?)$"))
                     {
                         found.Add(e);
